@@ -160,7 +160,7 @@ public class UniStateDictionary : Dictionary<string, object>, IXmlSerializable
             protectedStates.Remove(lkey);
         else if (readOnlyStates.Contains(lkey))
             readOnlyStates.Remove(lkey);
-        else
+        else if (!this.ContainsKey(lkey))
         {
             UniStateUtilities.Log("State was not found, force remove aborted", key, "na", true);
             return;

@@ -64,7 +64,7 @@ public class UniStateTests : IDisposable
     }
 
     [Fact]
-    public void RemoveKeepsProtectedAndReadOnlyStatesWhichOnlyForceRemoves()
+    public void RemoveKeepsProtectedAndReadOnlyStatesWhileForceRemovesAny()
     {
         UniState.AddState("name", "Ada");
         UniState.AddState("+level", "3");
@@ -75,6 +75,8 @@ public class UniStateTests : IDisposable
         UniState.RemoveState("-version");
         Assert.Equal(new[] { "+level", "-version" }, UniState.DumpStates().Keys);
 
+        UniState.AddState("name", "Ada");
+        UniState.RemoveStateForce("name");
         UniState.RemoveStateForce("+level");
         UniState.RemoveStateForce("-version");
         Assert.Equal(0, UniState.GetStateCount());
