@@ -3,6 +3,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Formats.Nrbf;
 using System.Text;
 
 /// <summary>
@@ -38,10 +39,10 @@ internal class UniStateSecurity
     public static object ByteArrayToObject(byte[] arrBytes)
     {
         MemoryStream memStream = new MemoryStream();
-        BinaryFormatter binForm = new BinaryFormatter();
         memStream.Write(arrBytes, 0, arrBytes.Length);
         memStream.Seek(0, SeekOrigin.Begin);
-        object obj = (object)binForm.Deserialize(memStream);
+        // read strings and other primitive values only, and build no other object from the bytes
+        object obj = ((PrimitiveTypeRecord)NrbfDecoder.Decode(memStream)).Value;
 
         return obj;
     }
