@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-// Unity's part: in a game, Unity creates the UniState component, which sets up the store.
+// Unity's part: in a game, Unity creates the UniState component. The store is static and is there before it.
 new UniState();
 
 // A game script's part.

@@ -14,7 +14,7 @@ public class UniState : MonoBehaviour
 {
     #region	Fields
 
-    private static UniStateDictionary _states;
+    private static UniStateDictionary _states = new UniStateDictionary();
     #endregion
 
     #region Properties
@@ -29,7 +29,6 @@ public class UniState : MonoBehaviour
     /// </summary>
     public UniState()
     {
-        _states = new UniStateDictionary();
     }
 
     #endregion

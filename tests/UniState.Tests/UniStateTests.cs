@@ -10,8 +10,9 @@ public class UniStateTests : IDisposable
 
     public UniStateTests()
     {
-        // Unity's part: creating the component sets up a new, empty store.
+        // Unity's part: it creates the component. The store is static and outlives it, so each test empties it first.
         new UniState();
+        UniState.Flush();
     }
 
     public void Dispose()
@@ -21,7 +22,7 @@ public class UniStateTests : IDisposable
     }
 
     [Fact]
-    public void AddedStatesReadBackByAnyCaseAndKeepTheirFirstValue()
+    public void AddedStatesReadBackByAnyCaseKeepTheirFirstValueAndOutliveANewComponent()
     {
         UniState.AddState("PlayerName", "Ada");
         UniState.AddState("Score", "42");
@@ -32,6 +33,9 @@ public class UniStateTests : IDisposable
         Assert.Equal(42, UniState.GetStateAsInt("score"));
         Assert.Equal("fallback", UniState.GetState("missing", null, "fallback"));
         Assert.Null(UniState.GetState("missing"));
+
+        new UniState();
+        Assert.Equal("Ada", UniState.GetState("playername"));
     }
 
     [Fact]
