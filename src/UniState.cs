@@ -194,7 +194,7 @@ public class UniState : MonoBehaviour
             {
                 XmlTextWriter writer = new XmlTextWriter(fileOut);                
                 //
-                // if we are encrypting the state information, encrypt our states before serializing
+                // if we are encrypting the state information, encrypt our states before serializing, and decrypt them once written
                 //
                 if (cipherText != null)
                     EncryptState(cipherText);
@@ -203,6 +203,8 @@ public class UniState : MonoBehaviour
                 writer.WriteStartElement("UniState");
                 writer.Formatting = System.Xml.Formatting.Indented;
                 _states.WriteXml(writer);
+                if (cipherText != null)
+                    DecryptState(cipherText);
                 writer.WriteEndElement();
                 writer.WriteComment("Produced with UniState Standard 2.0 - Copywrite(C)2012 Bluefield Game Works http://www.bluefield-games.example/ info@bluefield-games.example");
             }

@@ -127,6 +127,7 @@ public class UniStateTests : IDisposable
         UniState.SerializeState(encrypted, "save key");
         Assert.Contains("playername", File.ReadAllText(plain));
         Assert.DoesNotContain("playername", File.ReadAllText(encrypted));
+        Assert.Equal("Ada", UniState.GetState("playername"));
 
         UniState.Flush();
         UniState.DeserializeState(encrypted, "save key");
