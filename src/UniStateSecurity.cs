@@ -103,6 +103,7 @@ internal class UniStateSecurity
         catch 
         {
             UniStateUtilities.Log("Decryption failure", "na", "na", true);
+            throw;
         }
         
         return memStream.ToArray();
