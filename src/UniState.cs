@@ -261,21 +261,21 @@ public class UniState : MonoBehaviour
 
         foreach (KeyValuePair<string, object> keypair in _states)
         {
-            string newKey = EncryptStateInformation(keypair.Key.ToString().ToLower(), cipherText);                
+            string newKey = EncryptStateInformation(keypair.Key.ToLower(), cipherText);                
             newKeys.Add(keypair.Key, newKey);
         }
 
-        foreach(KeyValuePair<string,string> keyupair in newKeys)
+        foreach(KeyValuePair<string,string> keypair in newKeys)
         {
-            object newValue = _states[(string)keyupair.Key];
+            object newValue = _states[keypair.Key];
             string newState = EncryptStateInformation(newValue, cipherText);
             
-            if (keyupair.Key.Substring(0, 1) == "+" || keyupair.Key.Substring(0, 1) == "-")
-                _states.RemoveForce((string)keyupair.Key);
+            if (keypair.Key.Substring(0, 1) == "+" || keypair.Key.Substring(0, 1) == "-")
+                _states.RemoveForce(keypair.Key);
             else
-                _states.Remove((string)keyupair.Key);
+                _states.Remove(keypair.Key);
 
-            _states[(string)keyupair.Value as string] = newState;
+            _states[keypair.Value] = newState;
         }
     }
 
@@ -293,17 +293,16 @@ public class UniState : MonoBehaviour
             newKeys.Add(keypair.Key, newKey);
         }
 
-        foreach (KeyValuePair<string, string> keyupair in newKeys)
+        foreach (KeyValuePair<string, string> keypair in newKeys)
         {
-            string key = (string)keyupair.Key;
-            object newState = DecryptStateInformation(key, cipherText);
+            object newState = DecryptStateInformation(keypair.Key, cipherText);
 
-            if (keyupair.Key.Substring(0, 1) == "+" || keyupair.Key.Substring(0, 1) == "-")
-                _states.RemoveForce(keyupair.Key);
+            if (keypair.Key.Substring(0, 1) == "+" || keypair.Key.Substring(0, 1) == "-")
+                _states.RemoveForce(keypair.Key);
             else
-                _states.Remove(keyupair.Key);
+                _states.Remove(keypair.Key);
 
-            AddState(keyupair.Value, newState);
+            AddState(keypair.Value, newState);
         }
     }
 
