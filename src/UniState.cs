@@ -324,18 +324,17 @@ public class UniState : MonoBehaviour
     /// <param name="cipherText">The cipher key.</param>
     private static object DecryptStateInformation(string key, string cipherText)
     {
-        string lkey = key;
         object state;
 
         try
         {
-            byte[] e = UniStateSecurity.Decrypt(Convert.FromBase64String(_states[lkey].ToString()), cipherText);
+            byte[] e = UniStateSecurity.Decrypt(Convert.FromBase64String(_states[key].ToString()), cipherText);
             state = UniStateSecurity.ByteArrayToObject(e);
         }
         catch
         {
-            UniStateUtilities.Log("Decryption failure, might already be unencrypted", lkey, "na", true);
-            state = _states[lkey];
+            UniStateUtilities.Log("Decryption failure, might already be unencrypted", key, "na", true);
+            state = _states[key];
         }
 
         return state;
@@ -348,19 +347,18 @@ public class UniState : MonoBehaviour
     /// <param name="cipherText">The cipher key.</param>
     private static string DecryptKeyInformation(string key, string cipherText)
     {
-        string lkey = key;
         string skey;
 
         try
         {
             UTF8Encoding enc = new UTF8Encoding();
-            byte[] e = UniStateSecurity.Decrypt(Convert.FromBase64String(lkey), cipherText);
+            byte[] e = UniStateSecurity.Decrypt(Convert.FromBase64String(key), cipherText);
             skey = enc.GetString(e);
         }
         catch
         {
-            UniStateUtilities.Log("Decryption failure, might already be plain text", lkey, "na", true);
-            skey = lkey;
+            UniStateUtilities.Log("Decryption failure, might already be plain text", key, "na", true);
+            skey = key;
         }
 
         return skey;

@@ -154,13 +154,11 @@ public class UniStateDictionary : Dictionary<string, object>, IXmlSerializable
     /// <param name="key">The state's key</param>
     public void RemoveForce(string key)
     {
-        string lkey = (string)key;
-
-        if (protectedStates.Contains(lkey))        
-            protectedStates.Remove(lkey);
-        else if (readOnlyStates.Contains(lkey))
-            readOnlyStates.Remove(lkey);
-        else if (!this.ContainsKey(lkey))
+        if (protectedStates.Contains(key))        
+            protectedStates.Remove(key);
+        else if (readOnlyStates.Contains(key))
+            readOnlyStates.Remove(key);
+        else if (!this.ContainsKey(key))
         {
             UniStateUtilities.Log("State was not found, force remove aborted", key, "na", true);
             return;
