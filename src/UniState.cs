@@ -142,11 +142,7 @@ public class UniState : MonoBehaviour
     /// <returns>The state dictionary</returns>
     public static Dictionary<string, object> DumpStates()
     {
-        Dictionary<string, object> d = _states
-            .Select(x => x)
-            .ToDictionary(x => x.Key, x => x.Value);
-
-        return d;
+        return _states.ToDictionary(x => x.Key, x => x.Value);
     }
 
     /// <summary>

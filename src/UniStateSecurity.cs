@@ -42,9 +42,7 @@ internal class UniStateSecurity
         memStream.Write(arrBytes, 0, arrBytes.Length);
         memStream.Seek(0, SeekOrigin.Begin);
         // read strings and other primitive values only, and build no other object from the bytes
-        object obj = ((PrimitiveTypeRecord)NrbfDecoder.Decode(memStream)).Value;
-
-        return obj;
+        return ((PrimitiveTypeRecord)NrbfDecoder.Decode(memStream)).Value;
     }
 
     /// <summary>
